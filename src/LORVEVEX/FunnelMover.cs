@@ -1,6 +1,4 @@
 using BDArmory.Modules;
-using BDArmory.UI;
-using RUI.Icons.Selectable;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,7 @@
+namespace BDArmory.Core
+{
+    public class BDArmorySettings
+    {
+        public static bool INSTAKILL = false;
+    }
+}
