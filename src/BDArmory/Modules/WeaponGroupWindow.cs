@@ -50,6 +50,7 @@ namespace BDArmory.Modules
             if (instance != null)
             {
                 instance.WPNmodule = WPNmodule;
+                instance.txtName = WPNmodule.shortName;
                 instance.UpdateGUIState();
             }
         }
@@ -121,6 +122,11 @@ namespace BDArmory.Modules
             instance = this;
         }
 
+        void Start()
+        {
+            StartCoroutine(CheckActionGroupEditor());
+        }
+
         private string txtName = string.Empty;
 
         void OnDestroy()
@@ -166,5 +172,48 @@ namespace BDArmory.Modules
         }
 
         static Vector3 mousePos = Vector3.zero;
+
+        void OnGUI()
+        {
+            if (!styleSetup)
+            {
+                InitializeStyles();
+                styleSetup = true;
+            }
+            // Placed on its first draw: at offsetGUIPos from the left, or by the right edge while it is -1.
+            if (guiWindowRect.width == 0)
+            {
+                guiWindowRect = new Rect(offsetGUIPos < 0 ? Screen.width - 258 : offsetGUIPos, 100, 250, 120);
+            }
+            // The mouse is read bottom-up, the window is placed top-down.
+            mousePos = Input.mousePosition;
+            mousePos.y = Screen.height - mousePos.y;
+            if (guiWindowRect.Contains(mousePos))
+            {
+                EditorLogic.fetch.Lock(false, false, false, "BD_MN_GUILock");
+            }
+            else
+            {
+                EditorLogic.fetch.Unlock("BD_MN_GUILock");
+            }
+            guiWindowRect = GUILayout.Window(GetInstanceID(), guiWindowRect, GUIWindow, "Weapon Group");
+        }
+
+        void GUIWindow(int windowID)
+        {
+            scrollPos = GUILayout.BeginScrollView(scrollPos);
+            txtName = GUILayout.TextField(txtName, txtName == WPNmodule.shortName ? unchanged : changed);
+            WPNmodule.WeaponName = txtName;
+            GUILayout.EndScrollView();
+            if (GUILayout.Button("Save"))
+            {
+                WPNmodule.shortName = txtName;
+                HideGUI();
+            }
+            else if (GUILayout.Button("Close"))
+            {
+                HideGUI();
+            }
+        }
     }
 }
