@@ -115,17 +115,17 @@ namespace Example
             Time.EndFrame();
         }
 
-        static Vessel AddVessel(string name, Orbit orbit, bool loaded)
+        public static Vessel AddVessel(string name, Orbit orbit, bool loaded)
         {
             var vessel = new GameObject(name).AddComponent<Vessel>();
             vessel.orbit = orbit;
             vessel.loaded = loaded;
-            vessel.transform.position = orbit.getPositionAtUT(Planetarium.UT);
+            if (orbit != null) vessel.transform.position = orbit.getPositionAtUT(Planetarium.UT);
             FlightGlobals.Vessels.Add(vessel);
             return vessel;
         }
 
-        static Part AddPart(Vessel vessel, string name, float mass, Vector3 offset, float radius)
+        public static Part AddPart(Vessel vessel, string name, float mass, Vector3 offset, float radius)
         {
             var go = new GameObject(name) { layer = 15 };
             go.transform.SetParent(vessel.transform, false);

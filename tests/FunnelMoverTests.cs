@@ -1,4 +1,5 @@
 using BDArmory.Modules;
+using Example;
 using LORVEVEX;
 using UnityEngine;
 using Xunit;
@@ -17,7 +18,7 @@ namespace Tests
         {
             // The body lies below the pod, so gravity points down -y.
             Scene.Flight().position = new Vector3d(0, -700000, 0);
-            Part pod = Scene.AddPart(Scene.AddVessel(null, true), 0.8f, Vector3.zero, 0);
+            Part pod = Program.AddPart(Program.AddVessel("ship", null, true), "pod", 0.8f, Vector3.zero, 0);
             pod.rb.angularVelocity = new Vector3(0, 2, 0);
             weapon = pod.gameObject.AddComponent<ModuleWeapon>();
             funnel = pod.gameObject.AddComponent<FunnelMover>();

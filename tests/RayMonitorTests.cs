@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BDArmory.Modules;
+using Example;
 using UnityEngine;
 using Xunit;
 
@@ -77,12 +78,12 @@ namespace Tests
         public void AStrikeOnAVesselDamagesItsPartsAndEndsWithTheUnloadedWreck()
         {
             CelestialBody home = Scene.Flight();
-            Vessel ship = Scene.AddVessel(new Orbit(0, 0, 700000, 0, 0, 0, 0, home), true);
-            Vessel wreck = Scene.AddVessel(new Orbit(0, 0, 700000, 0, 0, -0.0007, 0, home), false);
+            Vessel ship = Program.AddVessel("ship", new Orbit(0, 0, 700000, 0, 0, 0, 0, home), true);
+            Vessel wreck = Program.AddVessel("wreck", new Orbit(0, 0, 700000, 0, 0, -0.0007, 0, home), false);
             FlightGlobals.ActiveVessel = ship;
             // The beam comes in along -x: the ray meets the heavy part, the wider sphere meets the light one first.
-            Part heavy = Scene.AddPart(ship, 5, Vector3.zero, 1.5f);
-            Part light = Scene.AddPart(ship, 0.5f, new Vector3(10, 3, 0), 1);
+            Part heavy = Program.AddPart(ship, "heavy", 5, Vector3.zero, 1.5f);
+            Part light = Program.AddPart(ship, "light", 0.5f, new Vector3(10, 3, 0), 1);
             TimeWarp.SetRate(3, true, false);
             var monitor = Load(new ConfigNode("SCENARIO"));
             monitor.SaveRayLogNode(Strike(0.01, 0.1));

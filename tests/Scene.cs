@@ -6,7 +6,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Plays the game's flight scene for the tests: one body, vessels and parts, and the physics frame.
+    /// Plays the game's flight scene for the tests: one body and the physics frame; the example adds vessels and parts.
     /// </summary>
     static class Scene
     {
@@ -19,29 +19,6 @@ namespace Tests
             var home = new CelestialBody { bodyName = "Home", Radius = 600000, gravParameter = 3.5316e12 };
             FlightGlobals.Bodies.Add(home);
             return home;
-        }
-
-        public static Vessel AddVessel(Orbit orbit, bool loaded)
-        {
-            var vessel = new GameObject("vessel").AddComponent<Vessel>();
-            vessel.orbit = orbit;
-            vessel.loaded = loaded;
-            if (orbit != null) vessel.transform.position = orbit.getPositionAtUT(Planetarium.UT);
-            FlightGlobals.Vessels.Add(vessel);
-            return vessel;
-        }
-
-        public static Part AddPart(Vessel vessel, float mass, Vector3 offset, float radius)
-        {
-            var go = new GameObject("part") { layer = 15 };
-            go.transform.SetParent(vessel.transform, false);
-            go.transform.localPosition = offset;
-            var part = go.AddComponent<Part>();
-            part.vessel = vessel;
-            part.mass = mass;
-            go.AddComponent<Rigidbody>();
-            if (radius > 0) go.AddComponent<SphereCollider>().radius = radius;
-            return part;
         }
 
         public static void Frame(MonoBehaviour monitor)

@@ -1,5 +1,6 @@
 using BDArmory.Core;
 using BDArmory.Modules;
+using Example;
 using UnityEngine;
 using Xunit;
 
@@ -11,10 +12,10 @@ namespace Tests
         public void TheBeamVolumeDamagesHeavyPartsDestroysLightOnesAndDemolishesBuildings()
         {
             Scene.Flight();
-            Vessel ship = Scene.AddVessel(null, true);
+            Vessel ship = Program.AddVessel("ship", null, true);
             ship.transform.position = new Vector3(0, 0, 5000);
-            Part heavy = Scene.AddPart(ship, 10, Vector3.zero, 1);
-            Part light = Scene.AddPart(ship, 0.05f, new Vector3(5, 0, 0), 1);
+            Part heavy = Program.AddPart(ship, "heavy", 10, Vector3.zero, 1);
+            Part light = Program.AddPart(ship, "light", 0.05f, new Vector3(5, 0, 0), 1);
             var building = new GameObject();
             building.transform.position = new Vector3(0, 5, 5000);
             building.AddComponent<SphereCollider>();
