@@ -14,7 +14,6 @@ namespace Example
     public static class Program
     {
         static RayMonitor monitor;
-        static FunnelMover funnel;
         static WeaponGroupWindow window;
 
         public static void Main(string[] args)
@@ -56,7 +55,7 @@ namespace Example
             pod.rb.angularVelocity = new Vector3(0, 2, 0);
 
             var weapon = pod.gameObject.AddComponent<ModuleWeapon>();
-            funnel = pod.gameObject.AddComponent<FunnelMover>();
+            var funnel = pod.gameObject.AddComponent<FunnelMover>();
             Transform movingBase = AddChild(pod.transform, "MovingBase");
             AddChild(movingBase, "RotatingBase");
             KSPParticleEmitter emitter = AddChild(movingBase, "EngineEMI").gameObject.AddComponent<KSPParticleEmitter>();
@@ -69,7 +68,7 @@ namespace Example
                 Console.WriteLine("Weapon toggled " + state + ": " + weapon.weaponState);
                 for (int frame = 1; frame <= 260; frame++)
                 {
-                    Frame();
+                    Frame(monitor, funnel);
                     if (frame % 50 == 0 || frame == 1)
                     {
                         Console.WriteLine($"  frame {frame}: MovingBase height {movingBase.localPosition.y:F1} m, emitters emit: {emitter.emit}");
@@ -87,7 +86,7 @@ namespace Example
             double end = RayMonitor.ImportRayNodeList(scenario.GetNode("SolarRay_List").GetNodes("SolarRay_List")).Max(r => r.endTime);
             while (Planetarium.GetUniversalTime() < end)
             {
-                Frame();
+                Frame(monitor, funnel);
             }
             Console.WriteLine($"After the strikes, UT {Planetarium.GetUniversalTime():F2}, time warp rate {TimeWarp.CurrentRateIndex}:");
             foreach (Part p in new[] { heavy, light, pod })
@@ -101,12 +100,12 @@ namespace Example
         }
 
         // One physics frame, in the order the game runs it.
-        static void Frame()
+        public static void Frame(RayMonitor monitor, FunnelMover funnel)
         {
             Planetarium.UT += Time.fixedDeltaTime;
             foreach (Vessel v in FlightGlobals.Vessels)
             {
-                v.transform.position = v.orbit.getPositionAtUT(Planetarium.UT);
+                if (v.orbit != null) v.transform.position = v.orbit.getPositionAtUT(Planetarium.UT);
             }
             monitor.gameObject.SendMessage("FixedUpdate");
             if (funnel) funnel.OnFixedUpdate();

@@ -88,7 +88,7 @@ namespace Tests
             var monitor = Load(new ConfigNode("SCENARIO"));
             monitor.SaveRayLogNode(Strike(0.01, 0.1));
 
-            Scene.Frame(monitor);
+            Program.Frame(monitor, null);
             Assert.Equal(0, TimeWarp.CurrentRateIndex);
             Assert.True(heavy);
             Assert.Equal(1600 * 0.02 * 5 / 723.0, heavy.temperature, 1e-6);
@@ -96,7 +96,7 @@ namespace Tests
             Assert.False(light);
             Assert.True(wreck);
 
-            while (Planetarium.UT < 0.1) Scene.Frame(monitor);
+            while (Planetarium.UT < 0.1) Program.Frame(monitor, null);
             Assert.False(heavy);
             Assert.False(wreck);
             Assert.True(ship);
@@ -110,7 +110,7 @@ namespace Tests
             Scene.Flight();
             var monitor = Load(new ConfigNode("SCENARIO"));
             monitor.SaveRayLogNode(Strike(100, 101));
-            Scene.Frame(monitor);
+            Program.Frame(monitor, null);
             var map = ((List<GameObject>)typeof(RayMonitor).GetField("MapObject", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(monitor)).Single();
             Assert.False(map.activeSelf);
             Assert.Equal(10, map.GetComponentInChildren<MeshRenderer>().gameObject.layer);
