@@ -86,6 +86,7 @@ namespace Example
             double end = RayMonitor.ImportRayNodeList(scenario.GetNode("SolarRay_List").GetNodes("SolarRay_List")).Max(r => r.endTime);
             while (Planetarium.GetUniversalTime() < end)
             {
+                Console.WriteLine($"Frame at UT {Planetarium.GetUniversalTime() + Time.fixedDeltaTime:F2}:");
                 Frame(monitor, funnel);
             }
             Console.WriteLine($"After the strikes, UT {Planetarium.GetUniversalTime():F2}, time warp rate {TimeWarp.CurrentRateIndex}:");
