@@ -51,7 +51,7 @@ public class ConfigNode
     readonly List<KeyValuePair<string, string>> values = new List<KeyValuePair<string, string>>();
     readonly List<ConfigNode> nodes = new List<ConfigNode>();
 
-    public ConfigNode(string name = "")
+    public ConfigNode(string name)
     {
         this.name = name;
     }
@@ -213,7 +213,7 @@ public class Vessel : MonoBehaviour
 
 public class Part : MonoBehaviour
 {
-    public enum PhysicalSignificance { FULL_PHYSICS, NONE }
+    public enum PhysicalSignificance { FULL_PHYSICS }
 
     public Vessel vessel;
     public float mass;
@@ -351,7 +351,7 @@ public class KSPScenario : Attribute
 
 public class KSPAddon : Attribute
 {
-    public enum Startup { EditorAny, Flight }
+    public enum Startup { EditorAny }
 
     public readonly Startup startup;
 
@@ -361,11 +361,11 @@ public class KSPAddon : Attribute
     }
 }
 
-public enum UI_Scene { None, Flight, Editor, All }
+public enum UI_Scene { All }
 public enum KSPActionGroup { None }
 public class KSPActionParam { }
-public enum StartState { None, Editor, Flying }
-public enum ScenarioCreationOptions { None, AddToAllGames }
+public enum StartState { Flying }
+public enum ScenarioCreationOptions { AddToAllGames }
 public enum GameScenes { SPACECENTER, EDITOR, FLIGHT, TRACKSTATION }
 
 public static class TimeWarp
