@@ -277,11 +277,8 @@ public class PartModule : MonoBehaviour
     public Vessel vessel => part.vessel;
 
     public Dictionary<string, BaseEvent> Events => events ?? (events = GetType().GetMethods(Methods)
-        .Where(m => m.IsDefined(typeof(KSPEvent)))
-        .ToDictionary(m => m.GetCustomAttribute<KSPEvent>().name ?? m.Name, m => new BaseEvent(() => m.Invoke(this, null))
-        {
-            guiActive = m.GetCustomAttribute<KSPEvent>().guiActive
-        }));
+        .Select(m => (method: m, attribute: m.GetCustomAttribute<KSPEvent>())).Where(e => e.attribute != null)
+        .ToDictionary(e => e.attribute.name ?? e.method.Name, e => new BaseEvent(() => e.method.Invoke(this, null)) { guiActive = e.attribute.guiActive }));
 
     public Dictionary<string, BaseAction> Actions => actions ?? (actions = GetType().GetMethods(Methods)
         .Where(m => m.IsDefined(typeof(KSPAction)))
