@@ -200,11 +200,19 @@ public static class FlightGlobals
     }
 }
 
-public class Vessel : MonoBehaviour
+public interface ITargetable
+{
+    Vessel GetVessel();
+}
+
+public class Vessel : MonoBehaviour, ITargetable
 {
     public Orbit orbit;
     public bool loaded;
     public Vector3d srf_velocity;
+    public ITargetable targetObject;
+
+    public Vessel GetVessel() => this;
 
     public Vector3d GetSrfVelocity() => srf_velocity;
 

@@ -55,6 +55,18 @@ namespace Tests
         }
 
         [Fact]
+        public void InActiveModeTheBaseFliesTowardTheVesselsTarget()
+        {
+            Vessel enemy = Program.AddVessel("enemy", null, true);
+            enemy.transform.position = new Vector3(1000, 0, 0);
+            funnel.vessel.targetObject = enemy;
+            funnel.Events["ActiveMode"].Invoke();
+            weapon.Events["Toggle"].Invoke();
+            Frames(2);
+            Assert.Equal(0, Vector3.Distance(new Vector3(20, 0, 0), movingBase.position), 1e-3);
+        }
+
+        [Fact]
         public void ModeEventsAndTheActionSwitchModeShowTheOtherEventAndResetTheStoredBase()
         {
             movingBase.position = new Vector3(3, 4, 5);

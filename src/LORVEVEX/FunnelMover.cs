@@ -90,6 +90,7 @@ namespace LORVEVEX
             }
 
             UpdatePreviousFunnelPosition();
+            if (IsActiveMode) ActiveMode();
         }
 
         List<KSPParticleEmitter> EngineEmitters = new List<KSPParticleEmitter>();
@@ -135,7 +136,7 @@ namespace LORVEVEX
 
         public void UpdateTargetVesselPosition()
         {
-            targetVessel = null;
+            targetVessel = vessel.targetObject?.GetVessel();
             if (!targetVessel || IsActiveMode == false)
             {
                 targetVessel = this.vessel;
