@@ -105,6 +105,33 @@ namespace Tests
         }
 
         [Fact]
+        public void TheWideSphereStrikesANarrowPartThatTheRayPassesBeside()
+        {
+            CelestialBody home = Scene.Flight();
+            Vessel ship = Program.AddVessel("ship", new Orbit(0, 0, 700000, 0, 0, 0, 0, home), true);
+            FlightGlobals.ActiveVessel = ship;
+            Part light = Program.AddPart(ship, "light", 0.5f, new Vector3(10, 3, 0), 1);
+            var monitor = Load(new ConfigNode("SCENARIO"));
+            monitor.SaveRayLogNode(Strike(0.01, 0.1));
+
+            Program.Frame(monitor, null);
+            Assert.False(light);
+        }
+
+        [Fact]
+        public void AStrikeThatEndsBeforeALaterOneLeavesNoBeamBehind()
+        {
+            Scene.Flight();
+            var monitor = Load(new ConfigNode("SCENARIO"));
+            monitor.SaveRayLogNode(Strike(0.01, 0.05));
+            monitor.SaveRayLogNode(Strike(0.02, 0.1));
+            var beams = ((List<GameObject>)typeof(RayMonitor).GetField("RayObject", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(monitor)).ToList();
+
+            while (Planetarium.UT < 0.15) Program.Frame(monitor, null);
+            Assert.All(beams, b => Assert.False(b && b.activeSelf));
+        }
+
+        [Fact]
         public void MapBeamsShowOnlyInMapViewAndTheTrackingStation()
         {
             Scene.Flight();

@@ -317,14 +317,14 @@ namespace BDArmory.Modules
                             {
 
 
-                                // FireLaser can run once per loaded vessel in range within one
-                                // frame, repeating its damage for each.
+                                // FireLaser runs once per frame, for the first loaded vessel in range.
                                 if ((vessel.orbit.getPositionAtUT(Planetarium.GetUniversalTime()) - TargetPosition).magnitude <= 4e3)
                                 {
 
                                     if (vessel.loaded)
                                     {
                                         FireLaser(r, RayObj, TargetPosition, sourceOrbit);
+                                        break;
                                     }
 
                                 }
@@ -354,7 +354,17 @@ namespace BDArmory.Modules
 
                 }
                 // Entries are removed after the loop, so indices stay aligned for the whole pass.
-                // The object lists are trimmed on the next FixedUpdate.
+                // The objects of ended entries are destroyed and removed at the same indices.
+                for (int i = RayLogCount - 1; i >= 0; i--)
+                {
+                    if (RayHasEnd(RayLog[i]))
+                    {
+                        Destroy(RayObject[i]);
+                        Destroy(MapObject[i]);
+                        RayObject.RemoveAt(i);
+                        MapObject.RemoveAt(i);
+                    }
+                }
                 RayLog.RemoveAll(RayHasEnd);
 
             }
@@ -464,27 +474,27 @@ namespace BDArmory.Modules
 
                     }
                 }
-                RaycastHit sphereHit;
-                // A 4.5 m sphere along the same ray destroys any part it touches, covering narrow
-                // parts the thin ray can pass beside.
-                if (Physics.SphereCast(ray, 4.5f, out sphereHit, distance, 9076736)) //increase ray radius size to ensure it hits target
-                {
-
-                    KerbalEVA kerbal = sphereHit.collider.gameObject.GetComponentUpwards<KerbalEVA>();
-                    Part partUpwards = kerbal ? kerbal.part : sphereHit.collider.gameObject.GetComponentInParent<Part>();
-
-                    if (partUpwards)
-                    {
-                        partUpwards.explode();
-                        partUpwards.Die();
-                    }
-
-                }
             }
             else
             {
                 // With no hit the beam is drawn ending 50 km past the target.
                 TargetPosition += direction*distanceOffset;
+            }
+            RaycastHit sphereHit;
+            // A 4.5 m sphere along the same ray destroys any part it touches, covering narrow
+            // parts the thin ray can pass beside.
+            if (Physics.SphereCast(ray, 4.5f, out sphereHit, distance, 9076736)) //increase ray radius size to ensure it hits target
+            {
+
+                KerbalEVA kerbal = sphereHit.collider.gameObject.GetComponentUpwards<KerbalEVA>();
+                Part partUpwards = kerbal ? kerbal.part : sphereHit.collider.gameObject.GetComponentInParent<Part>();
+
+                if (partUpwards)
+                {
+                    partUpwards.explode();
+                    partUpwards.Die();
+                }
+
             }
             //laser fx
             RayObj.transform.localScale = Vector3.one;
@@ -520,15 +530,16 @@ namespace BDArmory.Modules
             {
                 Debug.Log("<color=green>[RayMonitor] </color>Can't find SB, create new");
                 // A SunBeam is added on every collider object under the beam effect, so each
-                // trigger volume applies damage on contact. The kinematic body is added to RayObj
-                // because triggers only report contacts when a rigidbody is present.
+                // trigger volume applies damage on contact. A kinematic body is added to each of
+                // those objects that lacks one, because triggers only report contacts when a
+                // rigidbody is present.
                 foreach (var Colliders in RayObj.GetComponentsInChildren<Collider>())
                 {
                     GameObject sbhost = Colliders.gameObject;
                     if (sbhost.GetComponent<Rigidbody>() == null)
                     {
                         Debug.Log("<color=green>[RayMonitor] </color>" + sbhost.name + "Can't find RB, create new"); 
-                        Rigidbody rigb = RayObj.AddComponent<Rigidbody>();
+                        Rigidbody rigb = sbhost.AddComponent<Rigidbody>();
                         rigb.isKinematic = true;
                         rigb.detectCollisions = true;
                     }
@@ -585,6 +596,7 @@ namespace BDArmory.Modules
                 LineRenderer lr = RayObj.GetComponent<LineRenderer>();
                 Color color = Color.white;
                 color.a = color.a / 2;
+                Destroy(lr.material);
                 lr.material = new Material(Shader.Find("KSP/Particles/Additive"));
                 lr.material.SetColor("_TintColor", color);
                 lr.material.mainTexture = GameDatabase.Instance.GetTexture("KFC/Textures/lazer", false);
