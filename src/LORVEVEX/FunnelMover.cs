@@ -80,13 +80,13 @@ namespace LORVEVEX
             FunnelGun = part.FindModuleImplementing<ModuleWeapon>();
 
             EngineEMITransforms = part.FindModelTransforms("EngineEMI");
-            foreach (Transform index in EngineEMITransforms)
+            foreach (Transform emiTransform in EngineEMITransforms)
             {
-                var gameObj = index.gameObject.GetComponent<KSPParticleEmitter>();
-                EngineEmitters.Add(gameObj);
+                var emitter = emiTransform.gameObject.GetComponent<KSPParticleEmitter>();
+                EngineEmitters.Add(emitter);
                 // Thruster effects start off; PEControl turns them on while the weapon is not
                 // Disabled.
-                gameObj.emit = false;
+                emitter.emit = false;
             }
 
             UpdatePreviousFunnelPosition();
@@ -191,16 +191,16 @@ namespace LORVEVEX
         {
             if (FunnelGun.weaponState == ModuleWeapon.WeaponStates.Disabled) //이미턴 on/off
             {
-                foreach (KSPParticleEmitter index in EngineEmitters)
+                foreach (KSPParticleEmitter emitter in EngineEmitters)
                 {
-                    index.emit = false;
+                    emitter.emit = false;
                 }
             }
             else
             {
-                foreach (KSPParticleEmitter index in EngineEmitters)
+                foreach (KSPParticleEmitter emitter in EngineEmitters)
                 {
-                    index.emit = true;
+                    emitter.emit = true;
                 }
             }
         }
@@ -237,7 +237,7 @@ namespace LORVEVEX
                 targetpos = BaseTransform.position + direct * BaseSpeed * Time.fixedDeltaTime + targetVessel.srf_velocity * Time.fixedDeltaTime; //최대속력으로 움직이기. 타겟배속 합치기.
                 Ray ray = new Ray(BaseTransform.position, (targetpos - BaseTransform.position));
                 RaycastHit hit;
-                if (Physics.Raycast(ray,out hit, (float)(targetpos - BaseTransform.position).magnitude, 557057)) //벌리 지오데식 궤도가 위로 생긴 경우. 대응코드.
+                if (Physics.Raycast(ray,out hit, (targetpos - BaseTransform.position).magnitude, 557057)) //벌리 지오데식 궤도가 위로 생긴 경우. 대응코드.
                 {
                     Part target = null;
                     // A collider without a rigidbody throws here, and target stays null.
