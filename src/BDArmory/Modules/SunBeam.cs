@@ -34,7 +34,7 @@ namespace BDArmory.Modules
                 {
                     if (partUpwards.physicalSignificance == Part.PhysicalSignificance.FULL_PHYSICS && partUpwards.rb != null)
                     {
-                        partUpwards.AddForce(dps / 1600 * 8e-2 * RayDirection * (double)Mathf.Min(1, partUpwards.mass / 723));
+                        partUpwards.AddForce(dps / 1600 * 8e-2 * RayDirection * Mathf.Min(1, partUpwards.mass / 723));
                     }
                     // Destroys parts of 0.1 t or less outright; heavier parts take damage scaled
                     // by mass over 723, capped at 1.
@@ -54,8 +54,7 @@ namespace BDArmory.Modules
             // Any exception is swallowed, including colliders with no building above them.
             try
             {
-                DestructibleBuilding target = null;
-                target = other.gameObject.GetComponentUpwards<DestructibleBuilding>();
+                DestructibleBuilding target = other.gameObject.GetComponentUpwards<DestructibleBuilding>();
 
                 target.Demolish();
             }
