@@ -68,9 +68,7 @@ namespace BDArmory.Modules
             int count = nodes.Length;
             for (int i = 0; i < count; i++)
             {
-                var node = nodes[i];
-                RayLog log = ResourceUtilities.LoadNodeProperties<RayLog>(node);
-                logs.Add(log);
+                logs.Add(ResourceUtilities.LoadNodeProperties<RayLog>(nodes[i]));
             }
             return logs;
         }
@@ -163,7 +161,7 @@ namespace BDArmory.Modules
         /// </summary>
         public void SaveRayLogNode(RayLog solarRayLog)
         {
-            if (solarRayLog.strikeTime==0) { return; };
+            if (solarRayLog.strikeTime==0) { return; }
             RayLog saveLog = null;
             int count=RayLog.Count;
             for (int i =0; i < count; i++)
@@ -455,7 +453,7 @@ namespace BDArmory.Modules
                                 // Push scales with dps and with mass relative to 723 capped at 1;
                                 // e.g. dps 1600 on a 361.5 t part gives 0.08 × 0.5 = 0.04 along
                                 // the beam.
-                                partUpwards.AddForce(sourceDps / 1600 * 8e-2 * direction * (double)Mathf.Min(1, partUpwards.mass / 723));
+                                partUpwards.AddForce(sourceDps / 1600 * 8e-2 * direction * Mathf.Min(1, partUpwards.mass / 723));
                             }
                             // Parts of 1 t or less are destroyed outright; heavier ones take dps ×
                             // fixed step × min(1, mass/723) damage per call.
@@ -499,8 +497,7 @@ namespace BDArmory.Modules
             //laser fx
             RayObj.transform.localScale = Vector3.one;
             RayObj.transform.position = TargetPosition - originShift;
-            Quaternion rotation = Quaternion.LookRotation(direction, Vector3.up);
-            RayObj.transform.rotation = rotation;
+            RayObj.transform.rotation = Quaternion.LookRotation(direction, Vector3.up);
 
 
             if (RayObj.GetComponentInChildren<KSPParticleEmitter>() == null)
@@ -533,9 +530,9 @@ namespace BDArmory.Modules
                 // trigger volume applies damage on contact. A kinematic body is added to each of
                 // those objects that lacks one, because triggers only report contacts when a
                 // rigidbody is present.
-                foreach (var Colliders in RayObj.GetComponentsInChildren<Collider>())
+                foreach (var collider in RayObj.GetComponentsInChildren<Collider>())
                 {
-                    GameObject sbhost = Colliders.gameObject;
+                    GameObject sbhost = collider.gameObject;
                     if (sbhost.GetComponent<Rigidbody>() == null)
                     {
                         Debug.Log("<color=green>[RayMonitor] </color>" + sbhost.name + "Can't find RB, create new"); 
@@ -663,16 +660,16 @@ namespace BDArmory.Modules
 
             // Before strike the leading end sits (strikeTime − now) × lightspeed short of the
             // target; after strike it clamps to the target.
-            Vector3d imlustratePosition= MapTargetPosition-direction.normalized*Mathf.Max(0, (float)(r.strikeTime - Planetarium.GetUniversalTime()) * lightspeed);
+            Vector3d illustratePosition= MapTargetPosition-direction.normalized*Mathf.Max(0, (float)(r.strikeTime - Planetarium.GetUniversalTime()) * lightspeed);
 
-            Vector3d imlustratePositionInScaled = ScaledSpace.LocalToScaledSpace(imlustratePosition);
+            Vector3d illustratePositionInScaled = ScaledSpace.LocalToScaledSpace(illustratePosition);
             Vector3d sourcePositionInScaled = ScaledSpace.LocalToScaledSpace(sourcePosition+direction.normalized*Mathf.Max(0,(float)(r.endTime- Planetarium.GetUniversalTime()) * lightspeed));
 
             // Width grows with map camera distance so the beam stays visible when zoomed out;
             // length is the remaining beam duration times lightspeed, e.g. 2 s gives 6e8 m before
             // ScaleFactor.
             MapObj.transform.localScale = new Vector3d(MapView.MapCamera.transform.localPosition.magnitude / 500 + 100, MapView.MapCamera.transform.localPosition.magnitude / 500 + 100, (Math.Min(r.endTime - r.strikeTime, r.endTime - Planetarium.GetUniversalTime())) * lightspeed / ScaledSpace.ScaleFactor);
-            MapObj.transform.position = imlustratePositionInScaled;
+            MapObj.transform.position = illustratePositionInScaled;
             MapObj.transform.LookAt(ScaledSpace.LocalToScaledSpace(sourcePosition)) ;
             
             MapObj.SetLayerRecursive(10);
